@@ -76,6 +76,7 @@ namespace Mesa2_GNSS_Driver_Options
             {
                 MessageBox.Show("This tool is only for use on a Mesa2 or Mesa3");
                 Application.Current.Shutdown();
+                return;
             }
 
             int gpVcp = 123, gpSensor = 456;
@@ -216,8 +217,20 @@ namespace Mesa2_GNSS_Driver_Options
         /// <param name="e"></param>
         private void ApplyButton_Click(object sender, RoutedEventArgs e)
         {
-            // The tracked policy state is updated to the checkbox state before the call. After
-            // this, Apply stays disabled until a checkbox differs again, even if the call fails.
+            int vcpGpFlag = _VcpGpSetCbState ? 1 : 0;
+            int sensorGpFlag = _SensorGpSetCbState ? 1 : 0;
+            // Both flags are always sent together, so the call writes both policies even when only
+            // one of them changed. A negative result is treated as a failure code.
+            int hr = DevInstRestrictions(vcpGpFlag, sensorGpFlag);
+            if(hr < 0)
+            {
+                MessageBox.Show("Error setting or clearing Device Restrictions: 0x" + hr.ToString("X"));
+                // The tracked policy state and Apply stay as they were, so Apply can be retried.
+                return;
+            }
+
+            // Only after the call succeeds is the tracked policy state updated to the checkbox
+            // state. Apply then stays disabled until a checkbox differs again.
             ApplyButton.IsEnabled = false;
 
             if (_VcpGpSet != _VcpGpSetCbState)
@@ -228,16 +241,6 @@ namespace Mesa2_GNSS_Driver_Options
             if (_SensorGpSet != _SensorGpSetCbState)
             {
                 _SensorGpSet = _SensorGpSetCbState;
-            }
-
-            int vcpGpFlag = _VcpGpSet ? 1 : 0;
-            int sensorGpFlag = _SensorGpSet ? 1 : 0;
-            // Both flags are always sent together, so the call writes both policies even when only
-            // one of them changed. A negative result is treated as a failure code.
-            int hr = DevInstRestrictions(vcpGpFlag, sensorGpFlag);
-            if(hr < 0)
-            {
-                MessageBox.Show("Error setting or clearing Device Restrictions: 0x" + hr.ToString("X"));
             }
         }
 
@@ -334,12 +337,25 @@ namespace Mesa2_GNSS_Driver_Options
             {
 
             }
+            finally
+            {
+                winmgmt.Dispose();
+            }
 
         }
 
         private void UpdateVcpDriverVersionThread()
         {
-            string ver = GetVcpDriverVersion();
+            string ver;
+            try
+            {
+                ver = GetVcpDriverVersion();
+            }
+            catch (Exception ex)
+            {
+                // The query fails while the management service is stopped or still restarting.
+                ver = ex.Message;
+            }
             // Send the new version to update the GUI and hide the progress bar.
             // only if all progress bars have stopped spinning re-enable the refresh button
             VcpDriverVersion.Dispatcher.Invoke(new UpdateTextCallback(this.UpdateVcpDriverVersion), new object[] { ver });
@@ -347,7 +363,16 @@ namespace Mesa2_GNSS_Driver_Options
 
         private void UpdateSensorDriverVersionThread()
         {
-            string ver = GetSensorDriverVersion();
+            string ver;
+            try
+            {
+                ver = GetSensorDriverVersion();
+            }
+            catch (Exception ex)
+            {
+                // The query fails while the management service is stopped or still restarting.
+                ver = ex.Message;
+            }
             // Send the new version to update the GUI and hide the progress bar.
             // only if all progress bars have stopped spinning re-enable the refresh button
             SensorDriverVersion.Dispatcher.Invoke(new UpdateTextCallback(this.UpdateSensorDriverVersion), new object[] { ver });
@@ -355,20 +380,23 @@ namespace Mesa2_GNSS_Driver_Options
 
         private string GetVcpDriverVersion()
         {
-            ManagementObjectSearcher searcher = 
-                new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver");
-            // A full scan of the signed-driver table can be slow, which is why it runs on a worker
-            // thread. The first matching entry wins.
-            foreach (ManagementObject currentObj in searcher.Get())
+            using (ManagementObjectSearcher searcher = 
+                new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver"))
+            using (ManagementObjectCollection drivers = searcher.Get())
             {
-                // Each WMI property is checked for null before Equals is called on it, because
-                // entries may lack any of these fields.
-                if(currentObj["Manufacturer"] != null &&
-                    currentObj["DeviceName"] != null &&
-                    currentObj["DriverVersion"] != null &&
-                    currentObj["Manufacturer"].Equals("u-blox AG") &&
-                    currentObj["DeviceName"].Equals("u-blox Virtual COM Port"))
-                    return (string)currentObj["DriverVersion"];
+                // A full scan of the signed-driver table can be slow, which is why it runs on a worker
+                // thread. The first matching entry wins.
+                foreach (ManagementObject currentObj in drivers)
+                {
+                    // Each WMI property is checked for null before Equals is called on it, because
+                    // entries may lack any of these fields.
+                    if(currentObj["Manufacturer"] != null &&
+                        currentObj["DeviceName"] != null &&
+                        currentObj["DriverVersion"] != null &&
+                        currentObj["Manufacturer"].Equals("u-blox AG") &&
+                        currentObj["DeviceName"].Equals("u-blox Virtual COM Port"))
+                        return (string)currentObj["DriverVersion"];
+                }
             }
 
             return "Unknown or not installed";
@@ -376,18 +404,21 @@ namespace Mesa2_GNSS_Driver_Options
 
         private string GetSensorDriverVersion()
         {
-            ManagementObjectSearcher searcher = 
-                new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver");
-            foreach (ManagementObject currentObj in searcher.Get())
+            using (ManagementObjectSearcher searcher = 
+                new ManagementObjectSearcher("Select * from Win32_PnPSignedDriver"))
+            using (ManagementObjectCollection drivers = searcher.Get())
             {
-                // This manufacturer string differs from the one in the VCP search. Each search
-                // matches only its own exact pair of manufacturer and device name.
-                if (currentObj["Manufacturer"] != null &&
-                    currentObj["DeviceName"] != null &&
-                    currentObj["DriverVersion"] != null &&
-                    currentObj["Manufacturer"].Equals("u-blox") &&
-                    currentObj["DeviceName"].Equals("u-blox GNSS Location Sensor"))
-                    return (string)currentObj["DriverVersion"];
+                foreach (ManagementObject currentObj in drivers)
+                {
+                    // This manufacturer string differs from the one in the VCP search. Each search
+                    // matches only its own exact pair of manufacturer and device name.
+                    if (currentObj["Manufacturer"] != null &&
+                        currentObj["DeviceName"] != null &&
+                        currentObj["DriverVersion"] != null &&
+                        currentObj["Manufacturer"].Equals("u-blox") &&
+                        currentObj["DeviceName"].Equals("u-blox GNSS Location Sensor"))
+                        return (string)currentObj["DriverVersion"];
+                }
             }
 
             return "Unknown or not installed";
